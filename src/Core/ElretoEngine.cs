@@ -252,7 +252,7 @@ public static class ElretoEngine
     /// Calculates output quantities based on program type and building metrics.
     /// Returns (units, rooms, stalls), with stalls truncated to a whole number.
     /// </summary>
-    public static (int Units, int Rooms, double Stalls) CalculateOutputs(ProgramLayer program)
+    public static (int Units, int Rooms, double Parking) CalculateOutputs(ProgramLayer program)
     {
         double gfa = program.TotalGFA;
         // Only the first mass's metrics are used for the whole layer. With no masses, default

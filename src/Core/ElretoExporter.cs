@@ -250,9 +250,9 @@ namespace Elreto.Core
             double totalParking = 0;
             foreach (var program in designOption.Programs)
             {
-                // Programs of type None are left out of this sheet and out of the parking total,
+                // Programs of type Unassigned are left out of this sheet and out of the parking total,
                 // though the Summary sheet still lists them.
-                if (program.Type == ProgramType.None) continue;
+                if (program.Type == ProgramType.Unassigned) continue;
 
                 var outputs = ElretoEngine.CalculateOutputs(program);
                 totalParking += outputs.Parking;

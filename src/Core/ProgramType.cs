@@ -12,6 +12,7 @@ namespace Elreto.Core
         Office,
         Hotel,
         Parking,
-        Other
+        Other,
+        Civic
     }
 }

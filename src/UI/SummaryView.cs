@@ -553,7 +553,7 @@ namespace Elreto.UI
 
         /// <summary>
         /// Per-program counts, custom metrics, cost and parking, followed by parking and cost
-        /// totals. Programs of type None are always skipped, so an option with only such programs,
+        /// totals. Programs of type Unassigned are always skipped, so an option with only such programs,
         /// or with no selected masses, shows the placeholder.
         /// </summary>
         public void RefreshBuildingMetrics(DesignOption designOption, HashSet<Guid> selectionFilter = null)
@@ -568,7 +568,7 @@ namespace Elreto.UI
             });
 
             bool hasPrograms = designOption.Programs.Any(p =>
-                p.Type != ProgramType.None &&
+                p.Type != ProgramType.Unassigned &&
                 (selectionFilter == null || p.Masses.Values.Any(m => selectionFilter.Contains(m.RhinoObjectId))));
 
             if (!hasPrograms)
@@ -609,7 +609,7 @@ namespace Elreto.UI
 
             foreach (var program in designOption.Programs)
             {
-                if (program.Type == ProgramType.None) continue;
+                if (program.Type == ProgramType.Unassigned) continue;
 
                 if (selectionFilter != null)
                 {
