@@ -140,24 +140,32 @@ namespace Rhino
         /// <summary>Adds one model line: a layer, or an object on a layer (made if missing).</summary>
         public Guid AddModelLine(string line)
         {
-            var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-            if (words.Count < 2) throw new FormatException("Model line needs a kind and a name: " + line);
-            if (words[0] == "layer")
+            var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length > 1 && words[0] == "layer")
             {
-                var rgb = words.Count > 2 ? words[2].Split(',').Select(int.Parse).ToArray() : new[] { 0, 0, 0 };
+                var rgb = words.Length > 2 ? words[2].Split(',').Select(int.Parse).ToArray() : new[] { 0, 0, 0 };
                 Layers.AddPath(words[1], Color.FromArgb(rgb[0], rgb[1], rgb[2]));
                 return Guid.Empty;
             }
+            var geometry = ParseModelGeometry(line, out var id);
+            return Objects.Add(geometry, new ObjectAttributes { Name = words[1], LayerIndex = Layers.AddPath(words[2], Color.Black) }, id);
+        }
+
+        /// <summary>The geometry of an object model line:
+        /// kind name layer [id=guid] [height] x,y,z x,y,z ...</summary>
+        public static GeometryBase ParseModelGeometry(string line, out Guid id)
+        {
+            var words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
             if (words.Count < 4) throw new FormatException("Object line needs a kind, name, layer and points: " + line);
-            var attributes = new ObjectAttributes { Name = words[1], LayerIndex = Layers.AddPath(words[2], Color.Black) };
-            var id = Guid.Empty;
+            id = Guid.Empty;
             var rest = words.Skip(3).ToList();
             if (rest[0].StartsWith("id=")) { id = Guid.Parse(rest[0].Substring(3)); rest.RemoveAt(0); }
-            double height = words[0] == "extrusion" ? double.Parse(rest[0], CultureInfo.InvariantCulture) : 0;
-            var points = rest.Skip(words[0] == "extrusion" ? 1 : 0).Select(ParsePoint).ToList();
+            bool extrusion = words[0] == "extrusion";
+            double height = extrusion ? double.Parse(rest[0], CultureInfo.InvariantCulture) : 0;
+            var points = rest.Skip(extrusion ? 1 : 0).Select(ParsePoint).ToList();
             var outline = new Polyline(points);
             if (words[0] != "box" && !outline.IsClosed) outline.Add(points[0]);
-            GeometryBase geometry = words[0] switch
+            return words[0] switch
             {
                 "box" => Brep.CreateFromBox(new BoundingBox(points[0], points[1])),
                 "extrusion" => Extrusion.Create(new PolylineCurve(outline), height, true),
@@ -166,7 +174,6 @@ namespace Rhino
                 "mesh" => Mesh.CreateFromClosedPolyline(outline),
                 _ => throw new FormatException("Unknown model item: " + words[0])
             };
-            return Objects.Add(geometry, attributes, id);
         }
 
         private static Point3d ParsePoint(string text)
