@@ -169,6 +169,10 @@ public static class ElretoEngine
             
         foreach (var site in designOption.Sites)
         {
+            // A site without a parcel curve (a mesh boundary, or a Brep with no naked edges)
+            // claims no masses.
+            if (site.ParcelCurve == null) continue;
+
             // The duplicate is flattened to the world XY plane, so a parcel drawn at any elevation
             // still tests against masses by plan position alone.
             var flatParcel = site.ParcelCurve.DuplicateCurve();
