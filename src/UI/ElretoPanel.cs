@@ -329,7 +329,7 @@ namespace Elreto.UI
             // Wire SummaryView — updates base design option only
             _summaryView.DesignOptionChanged += (designOption) =>
             {
-                _baseDesignOption = designOption;
+                if (_activeOptionIndex < 0) _baseDesignOption = designOption;
                 _siteDataView.SetDesignOption(designOption);
                 _programTypesView.SetDesignOption(designOption);
             };
@@ -1012,6 +1012,7 @@ namespace Elreto.UI
 
             // Step 8: Push restored state to all views
             var activeDesignOption = CurrentOption ?? designOption;
+            ReapplyMetrics(activeDesignOption);
             // When an option is active, the view shows that option's definitions. Otherwise it
             // shows the base definitions.
             var activeDefs = _activeOptionIndex >= 0 ? _optionDefinitions[_activeOptionIndex] : defs;
@@ -1109,6 +1110,7 @@ namespace Elreto.UI
             _activeOptionIndex = index;
             var incoming = _options[index];
             var incomingDefinitions = _optionDefinitions[index];
+            ReapplyMetrics(incoming);
 
             _optionsDropdownBtn.Text = _optionNames[index] + " ▾";
 
@@ -1140,6 +1142,7 @@ namespace Elreto.UI
                 {
                     if (_baseDesignOption != null)
                     {
+                        ReapplyMetrics(_baseDesignOption);
                         _summaryView.Refresh(_baseDesignOption);
                         _siteDataView.SetDesignOption(_baseDesignOption);
                         _programTypesView.SetDesignOption(_baseDesignOption);
@@ -1158,6 +1161,16 @@ namespace Elreto.UI
                 _activeOptionIndex = -1;
                 SwitchOption(newIndex); // force full refresh
             }
+        }
+
+        /// <summary>
+        /// Options share their masses, so the shown option's definitions are written back onto them
+        /// before its figures are computed.
+        /// </summary>
+        private static void ReapplyMetrics(DesignOption option)
+        {
+            foreach (var program in option.Programs.Where(p => p.Definition != null))
+                ElretoEngine.AssignMetricsToProgramLayer(program, program.Definition);
         }
 
         private List<ProgramDefinition> DeepCopyDefinitions(List<ProgramDefinition> source)
