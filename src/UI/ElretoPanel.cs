@@ -831,7 +831,7 @@ namespace Elreto.UI
 
             var saveData = new ElretoSaveData
             {
-                DesignOptionName = design?.Name ?? string.Empty,
+                DesignOptionName = _currentLayerName ?? design?.Name ?? string.Empty,
                 ProgramDefinitions = activeDefs.Select(ElretoSerializer.MapDefinitionPublic).ToList(),
                 Sites = sites.Select(ElretoSerializer.MapSitePublic).ToList(),
                 ProgramAssignments = assignments,
