@@ -32,7 +32,8 @@ public class EngineTests
     [Fact]
     public void AssignMassesToSites_tests_plan_position_against_a_parcel_at_another_elevation()
     {
-        var doc = Model.Create("curve parcel Site -10,-10,50 310,-10,50 310,90,50 -10,90,50");
+        var doc = Model.Create("curve parcel Site -10,-10,50 310,-10,50 310,90,50 -10,90,50",
+            "box edge Massing::Office 300,0,0 320,20,3");
         var option = ElretoEngine.RunAnalysis(doc, "Massing");
         var parcel = (Curve)doc.Objects.FindId(doc.Objects.First(o => o.Name == "parcel").Id).Geometry;
         var site = new SiteData { ParcelCurve = parcel, SiteArea = 32000 };
@@ -40,10 +41,12 @@ public class EngineTests
 
         ElretoEngine.AssignMassesToSites(option);
 
-        var retail = option.Programs[1].Masses.Values.OrderBy(m => m.BottomCentroid.X).ToList();
-        Assert.All(option.Programs[0].Masses.Values, m => Assert.Equal(site.Id, m.SiteId));
+        var retail = option.Programs.Single(p => p.Name == "Retail").Masses.Values.OrderBy(m => m.BottomCentroid.X).ToList();
+        Assert.All(option.Programs.Single(p => p.Name == "Residential").Masses.Values, m => Assert.Equal(site.Id, m.SiteId));
         Assert.Equal(site.Id, retail[0].SiteId);
         Assert.Equal(Guid.Empty, retail[1].SiteId);
+        // A mass centred on the parcel's edge is not inside it.
+        Assert.Equal(Guid.Empty, option.Programs.Single(p => p.Name == "Office").Masses.Values.Single().SiteId);
         // The parcel itself was not moved down to the plan.
         Assert.True(parcel.Contains(new Point3d(0, 0, 0), Plane.WorldXY, 0.01) == PointContainment.Inside);
     }

@@ -82,7 +82,7 @@ namespace Eto.Headless
         public BitmapData Lock()
         {
             _pin = GCHandle.Alloc(_pixels, GCHandleType.Pinned);
-            return new PixelData(Widget, _pin.AddrOfPinnedObject(), Size.Width * 4, _pixels, Size.Width);
+            return new PixelData(Widget, _pin.AddrOfPinnedObject(), Size.Width * 4, _pixels, Size.Width, () => Unlock(null));
         }
 
         public void Unlock(BitmapData bitmapData)
@@ -94,9 +94,12 @@ namespace Eto.Headless
         {
             private readonly int[] _pixels;
             private readonly int _width;
+            private readonly Action _unlock;
 
-            public PixelData(Image image, IntPtr data, int scanWidth, int[] pixels, int width)
-                : base(image, data, scanWidth, 32, pixels) { _pixels = pixels; _width = width; }
+            public PixelData(Image image, IntPtr data, int scanWidth, int[] pixels, int width, Action unlock)
+                : base(image, data, scanWidth, 32, pixels) { _pixels = pixels; _width = width; _unlock = unlock; }
+
+            protected override void Dispose(bool disposing) => _unlock();
 
             public override int TranslateArgbToData(int argb) => argb;
             public override int TranslateDataToArgb(int bitmapData) => bitmapData;

@@ -196,7 +196,12 @@ namespace Eto.Headless
     {
         public bool ShowActivated { get; set; } = true;
         public bool CanFocus { get; set; } = true;
-        public void Show() { IsOpen = true; }
+        /// <summary>Shown windows finish loading as a platform's do: LoadComplete reaches every control.</summary>
+        public void Show()
+        {
+            IsOpen = true;
+            Callback.OnLoadComplete(Widget, EventArgs.Empty);
+        }
     }
 
     /// <summary>ShowModal prints the dialog, then takes show/click/type/pick lines until it closes.</summary>
@@ -212,6 +217,7 @@ namespace Eto.Headless
         public void ShowModal()
         {
             IsOpen = true;
+            Callback.OnLoadComplete(Widget, EventArgs.Empty);
             var screen = new TextScreen(Widget);
             Console.WriteLine($"--- dialog: {Title} (show, click n, type n text, pick n index; empty line closes)");
             screen.Print();
