@@ -285,13 +285,11 @@ namespace Rhino.DocObjects
     {
         internal RhinoObjectEventArgs(RhinoObject o) { TheObject = o; }
         public RhinoObject TheObject { get; }
-        public Guid ObjectId => TheObject.Id;
     }
 
     public class RhinoReplaceObjectEventArgs : EventArgs
     {
         internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject) { OldRhinoObject = oldObject; NewRhinoObject = newObject; }
-        public Guid ObjectId => OldRhinoObject.Id;
         public RhinoObject OldRhinoObject { get; }
         public RhinoObject NewRhinoObject { get; }
     }

@@ -21,7 +21,6 @@ namespace Rhino.Geometry
         public double Y { get; set; }
         public double Z { get; set; }
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public static Vector3d operator *(Vector3d v, double t) => new Vector3d(v.X * t, v.Y * t, v.Z * t);
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>

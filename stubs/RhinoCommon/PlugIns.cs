@@ -203,6 +203,5 @@ namespace Rhino.Input.Custom
 
         public Result CommandResult() => _picked != null ? Result.Success : Result.Cancel;
         public ObjRef Object(int index) => index == 0 ? _picked : null;
-        public int ObjectCount => _picked != null ? 1 : 0;
     }
 }
