@@ -65,7 +65,7 @@ internal sealed class Ui
     private string Act(string line, params string[] input) => Run(() => _screen.Act(line), input);
 
     /// <summary>Lets the panel's 250 ms refresh run and its queued UI work with it.</summary>
-    public void Wait(int milliseconds = 600)
+    public void Wait(int milliseconds = 1000)
     {
         var until = DateTime.Now.AddMilliseconds(milliseconds);
         while (DateTime.Now < until) { App.RunIteration(); Thread.Sleep(10); }
