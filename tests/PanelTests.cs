@@ -103,6 +103,11 @@ public class PanelTests
         Assert.Contains("Hotel  Rooms - 60", screen);
         Assert.Contains("Retail  Parking Stalls - 34", screen);
         Assert.Contains("Parking Stalls Required  64", screen);
+
+        Assign(ui, "Residential", 0); // back to "Assign Program"
+        screen = ui.Show();
+        Assert.DoesNotContain("Hotel", screen);
+        Assert.Contains("Parking Stalls Required  34", screen);
     }
 
     [Fact]
@@ -155,8 +160,9 @@ public class PanelTests
     [Fact]
     public void Building_metrics_compare_stalls_provided_with_required_and_advanced_shows_NSF()
     {
-        var (ui, _) = Analysed("box deck Massing::Parking 500,0,0 590,100,3");
+        var (ui, _) = Analysed("box deck Massing::Parking 500,0,0 590,100,3", "box off1 Massing::Office 600,0,0 660,100,3");
         Assign(ui, "Residential", 1); // 30 stalls required
+        Assign(ui, "Office", 2);      // Commercial: 6,000 / 1,000 = 6 more
         Assign(ui, "Parking", 6);     // 9,000 x 0.5 / 180 = 25 provided
         ui.Click("Program Types");
         ui.Click("Define Program");
@@ -168,7 +174,8 @@ public class PanelTests
         var screen = ui.Show();
         Assert.Contains("Stalls Provided - 25", screen);
         Assert.Contains("Parking Stalls Provided  25", screen);
-        Assert.Contains("83% of required", screen);
+        Assert.Contains("Commercial  Parking Stalls - 6", screen);
+        Assert.Contains("69% of required", screen);
         Assert.Contains("24,000 NSF", screen);
         Assert.Contains("-- NSF", screen);
     }

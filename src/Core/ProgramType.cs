@@ -12,7 +12,6 @@ namespace Elreto.Core
         Office,
         Hotel,
         Parking,
-        Other,
-        Civic
+        Other
     }
 }

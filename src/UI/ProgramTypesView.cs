@@ -252,6 +252,7 @@ public class ProgramTypesView : Panel
             {
                 program.Type = ProgramType.Unassigned;
                 program.Definition = null;
+                MetricsChanged?.Invoke(_currentDesignOption);
             }
 
             card.Invalidate();

@@ -683,7 +683,7 @@ namespace Elreto.UI
                     case ProgramType.Hotel:
                     case ProgramType.Retail:
                     case ProgramType.Office:
-                    case ProgramType.Civic:
+                    case ProgramType.Commercial:
                         // Stall counts are cut toward zero for display. The totals below still add
                         // the unrounded values, so the shown total can differ from the sum of the
                         // shown rows.
