@@ -112,7 +112,7 @@ public class EngineTests
     {
         var doc = Model.Create();
         var definition = new ProgramDefinition { Name = "Flats", BaseType = ProgramType.Residential, IncludeInFAR = false,
-            Metrics = new BuildingMetrics { ResidentialSFPerUnit = 900 } };
+            Metrics = new BuildingMetrics { ResidentialSFPerUnit = 900, CostPerSF = 200, NSFPercent = 80 } };
         var site = new SiteData { Name = "North", SiteArea = 43560, ParcelCurveRhinoId = Guid.NewGuid() };
 
         ElretoSerializer.SaveToDoc(doc, new DesignOption { Name = "Massing" }, new List<SiteData> { site }, new List<ProgramDefinition> { definition });
@@ -121,6 +121,7 @@ public class EngineTests
         Assert.Equal("Massing", data.DesignOptionName);
         Assert.Equal(("Flats", "Residential", false, 900.0), (data.ProgramDefinitions[0].Name, data.ProgramDefinitions[0].BaseType,
             data.ProgramDefinitions[0].IncludeInFAR, data.ProgramDefinitions[0].Metrics.ResidentialSFPerUnit));
+        Assert.Equal((200.0, 80.0), (data.ProgramDefinitions[0].Metrics.CostPerSF, data.ProgramDefinitions[0].Metrics.NSFPercent));
         Assert.Equal((site.Id, "North", site.ParcelCurveRhinoId, 43560.0), (data.Sites[0].Id, data.Sites[0].Name, data.Sites[0].ParcelCurveRhinoId, data.Sites[0].SiteArea));
     }
 

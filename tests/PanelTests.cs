@@ -1,3 +1,4 @@
+using System.Globalization;
 using ClosedXML.Excel;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -262,12 +263,19 @@ public class PanelTests
         Assign(ui, "Residential", 1);
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
-        ui.Click("(Menu)", "Export to JSON", path);
+        ui.Click("Site Data");
+        ui.Click("Site 1");
+        ui.Type("[Site 1]", "Lot \"A\"");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // a comma decimal separator
+        try { ui.Click("(Menu)", "Export to JSON", path); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         var masses = (JArray)JObject.Parse(File.ReadAllText(path + ".json"))["masses"];
         Assert.Equal(5, masses.Count);
         var flat = masses.First(m => (string)m["programName"] == "Residential");
-        Assert.Equal(("Residential", "Site 1", 8500.0), ((string)flat["programType"], (string)flat["site"], (double)flat["gfa"]));
+        Assert.Equal(("Residential", "Lot \"A\"", 8500.0), ((string)flat["programType"], (string)flat["site"], (double)flat["gfa"]));
+        Assert.Equal(0.85, (double)flat["metrics"]["efficiency"]);
         Assert.Equal("Unassigned", (string)masses.First(m => (string)m["programName"] == "Retail")["site"]);
     }
 

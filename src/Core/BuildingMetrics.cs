@@ -17,9 +17,6 @@ namespace Elreto.Core
         public double HotelSFPerStall { get; set; }
         public double ParkingEfficiency { get; set; }
         public double ParkingSFPerStall { get; set; }
-        /// <summary>
-        /// Not persisted by ElretoSerializer, so these two reset to zero after a save and load.
-        /// </summary>
         public double CostPerSF { get; set; }
         public double NSFPercent { get; set; }
     }

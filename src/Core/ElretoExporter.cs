@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using ClosedXML.Excel;
+using Newtonsoft.Json;
 using Rhino;
 using Eto.Forms;
+using static System.FormattableString;
 
 namespace Elreto.Core
 {
@@ -322,9 +324,9 @@ namespace Elreto.Core
 
             var sb = new StringBuilder();
             sb.AppendLine("{");
-            // Names are written between quotes without escaping, so a quote or backslash in a
-            // design option, program, site or metric name ends up verbatim in the output text.
-            sb.AppendLine($"  \"designOption\": \"{designOption.Name}\",");
+            // Names are written as escaped JSON strings, and numbers in the invariant culture, so
+            // the file parses whatever the names hold and whatever the machine's culture.
+            sb.AppendLine($"  \"designOption\": {JsonConvert.ToString(designOption.Name)},");
             // The timestamp uses local time with no offset.
             sb.AppendLine($"  \"exportDate\": \"{DateTime.Now:yyyy-MM-dd HH:mm}\",");
             sb.AppendLine("  \"masses\": [");
@@ -372,20 +374,20 @@ namespace Elreto.Core
                         // hotel and parking. A divisor of zero or less yields 0 instead of
                         // dividing.
                         var value = cm.Divisor > 0 ? mass.FloorPlateArea / cm.Divisor : 0;
-                        customMetrics.Add($"        {{ \"name\": \"{cm.Name}\", \"value\": {value:F1} }}");
+                        customMetrics.Add(Invariant($"        {{ \"name\": {JsonConvert.ToString(cm.Name)}, \"value\": {value:F1} }}"));
                     }
                 }
 
                 sb.AppendLine("    {");
                 sb.AppendLine($"      \"id\": \"{mass.Id}\",");
-                sb.AppendLine($"      \"programName\": \"{program.Name}\",");
+                sb.AppendLine($"      \"programName\": {JsonConvert.ToString(program.Name)},");
                 sb.AppendLine($"      \"programType\": \"{program.Type}\",");
-                sb.AppendLine($"      \"site\": \"{siteName}\",");
+                sb.AppendLine($"      \"site\": {JsonConvert.ToString(siteName)},");
                 // A program with no definition is reported as counted in FAR.
                 sb.AppendLine($"      \"includeInFAR\": {(program.Definition?.IncludeInFAR ?? true).ToString().ToLower()},");
-                sb.AppendLine($"      \"floorPlateArea\": {mass.FloorPlateArea:F0},");
-                sb.AppendLine($"      \"gfa\": {gfa:F0},");
-                sb.AppendLine($"      \"bottomElevation\": {mass.BottomElevation:F2},");
+                sb.AppendLine(Invariant($"      \"floorPlateArea\": {mass.FloorPlateArea:F0},"));
+                sb.AppendLine(Invariant($"      \"gfa\": {gfa:F0},"));
+                sb.AppendLine(Invariant($"      \"bottomElevation\": {mass.BottomElevation:F2},"));
 
                 if (mass.Metrics != null)
                 {
@@ -393,27 +395,27 @@ namespace Elreto.Core
                     switch (program.Type)
                     {
                         case ProgramType.Residential:
-                            sb.AppendLine($"        \"efficiency\": {mass.Metrics.ResidentialEfficiency:F2},");
-                            sb.AppendLine($"        \"sfPerUnit\": {mass.Metrics.ResidentialSFPerUnit:F0},");
-                            sb.AppendLine($"        \"parkingPerUnit\": {mass.Metrics.ResidentialParkingPerUnit:F1}");
+                            sb.AppendLine(Invariant($"        \"efficiency\": {mass.Metrics.ResidentialEfficiency:F2},"));
+                            sb.AppendLine(Invariant($"        \"sfPerUnit\": {mass.Metrics.ResidentialSFPerUnit:F0},"));
+                            sb.AppendLine(Invariant($"        \"parkingPerUnit\": {mass.Metrics.ResidentialParkingPerUnit:F1}"));
                             break;
                         case ProgramType.Hotel:
-                            sb.AppendLine($"        \"efficiency\": {mass.Metrics.HotelEfficiency:F2},");
-                            sb.AppendLine($"        \"sfPerRoom\": {mass.Metrics.HotelSFPerRoom:F0},");
-                            sb.AppendLine($"        \"sfPerParkingStall\": {mass.Metrics.HotelSFPerStall:F0}");
+                            sb.AppendLine(Invariant($"        \"efficiency\": {mass.Metrics.HotelEfficiency:F2},"));
+                            sb.AppendLine(Invariant($"        \"sfPerRoom\": {mass.Metrics.HotelSFPerRoom:F0},"));
+                            sb.AppendLine(Invariant($"        \"sfPerParkingStall\": {mass.Metrics.HotelSFPerStall:F0}"));
                             break;
                         case ProgramType.Commercial:
-                            sb.AppendLine($"        \"sfPerParkingStall\": {mass.Metrics.CommercialSFPerStall:F0}");
+                            sb.AppendLine(Invariant($"        \"sfPerParkingStall\": {mass.Metrics.CommercialSFPerStall:F0}"));
                             break;
                         case ProgramType.Office:
-                            sb.AppendLine($"        \"sfPerParkingStall\": {mass.Metrics.OfficeSFPerStall:F0}");
+                            sb.AppendLine(Invariant($"        \"sfPerParkingStall\": {mass.Metrics.OfficeSFPerStall:F0}"));
                             break;
                         case ProgramType.Retail:
-                            sb.AppendLine($"        \"sfPerParkingStall\": {mass.Metrics.RetailSFPerStall:F0}");
+                            sb.AppendLine(Invariant($"        \"sfPerParkingStall\": {mass.Metrics.RetailSFPerStall:F0}"));
                             break;
                         case ProgramType.Parking:
-                            sb.AppendLine($"        \"efficiency\": {mass.Metrics.ParkingEfficiency:F2},");
-                            sb.AppendLine($"        \"sfPerStall\": {mass.Metrics.ParkingSFPerStall:F0}");
+                            sb.AppendLine(Invariant($"        \"efficiency\": {mass.Metrics.ParkingEfficiency:F2},"));
+                            sb.AppendLine(Invariant($"        \"sfPerStall\": {mass.Metrics.ParkingSFPerStall:F0}"));
                             break;
                         default:
                             sb.AppendLine("        \"none\": true");

@@ -38,8 +38,7 @@ namespace Elreto.Core
         }
 
         /// <summary>
-        /// Missing metrics are written as zeros, and CostPerSF and NSFPercent are never written, so
-        /// they read back as zero.
+        /// Missing metrics are written as zeros.
         /// </summary>
         public static ProgramDefinitionDto MapDefinitionPublic(ProgramDefinition d)
         {
@@ -57,7 +56,9 @@ namespace Elreto.Core
                     HotelSFPerRoom = d.Metrics?.HotelSFPerRoom ?? 0,
                     HotelSFPerStall = d.Metrics?.HotelSFPerStall ?? 0,
                     ParkingEfficiency = d.Metrics?.ParkingEfficiency ?? 0,
-                    ParkingSFPerStall = d.Metrics?.ParkingSFPerStall ?? 0 },
+                    ParkingSFPerStall = d.Metrics?.ParkingSFPerStall ?? 0,
+                    CostPerSF = d.Metrics?.CostPerSF ?? 0,
+                    NSFPercent = d.Metrics?.NSFPercent ?? 0 },
                 CustomMetrics = d.CustomMetrics ?? new List<CustomMetric>()
             };
         }
