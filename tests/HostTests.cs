@@ -72,7 +72,7 @@ public class HostTests
     [Fact]
     public void Edits_refresh_the_panel_and_a_deleted_boundary_comes_back_on_undo()
     {
-        var doc = Load(Parcel);
+        var doc = Load(Parcel, "curve lot Site 200,-10,0 310,-10,0 310,90,0 200,90,0");
         var ui = OpenPanel();
         ui.Click("Site Data");
         ui.Click("Curve", "parcel");
@@ -81,6 +81,9 @@ public class HostTests
         doc.Objects.Delete(Id("res3"), false);
         ui.Wait();
         Assert.Contains("FAR  1.39", ui.Show()); // 20,000 over 14,400
+        ui.Click("Summary");
+        Assert.Contains("Total Site Area  0.33 Acres / 14,400 SF", ui.Show()); // kept by the refresh
+        ui.Click("Site Data");
 
         var moved = doc.Objects.FindId(Id("kiosk")).Attributes.Duplicate();
         moved.LayerIndex = doc.Layers.FindByFullPath("Massing::Residential", -1);
@@ -92,8 +95,22 @@ public class HostTests
         doc.Objects.Delete(Id("parcel"), false);
         ui.Wait();
         Assert.Contains("Select Site Boundary to Populate Site Data", ui.Show());
+        ui.Click("Summary");
+        Assert.Contains("Select a site boundary on the Site Data tab", ui.Show());
+        ui.Click("Options ▾", "Create New Option"); // the new option takes no deleted site
+        ui.Click("Program Types");
+        ui.Pick("Residential  ", 5);
+        ui.Click("Summary");
+        Assert.Contains("Select a site boundary on the Site Data tab", ui.Show());
+        ui.Click("Site Data");
+        ui.Click("Curve", "lot"); // nor does a boundary picked after the deletion
+        ui.Click("Program Types");
+        ui.Pick("Residential  ", 0);
+        ui.Click("Summary");
+        Assert.Contains("Total Site Area  0.25 Acres / 11,000 SF", ui.Show());
         doc.Undo();
         ui.Wait();
+        ui.Click("Site Data");
         Assert.Contains("Site 1", ui.Show());
 
         var layer = doc.Layers[doc.Layers.FindByFullPath("Massing", -1)];
@@ -123,6 +140,10 @@ public class HostTests
         var screen = ui.Show();
         Assert.Contains("Option 1 ▾", screen);
         Assert.Contains("Hotel  Rooms - 60", screen);
+        Assert.Contains("Total Site Area  0.33 Acres / 14,400 SF", screen);
+        ui.Click("Option 1 ▾", "Delete Option 1");
+        screen = ui.Show();
+        Assert.Contains("Residential  Units - 30", screen); // the base option keeps its assignment
         Assert.Contains("Total Site Area  0.33 Acres / 14,400 SF", screen);
     }
 }

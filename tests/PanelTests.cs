@@ -143,6 +143,8 @@ public class PanelTests
         Assign(ui, "Residential", 1);
         ui.Click("Program Types");
         ui.Click("Define Program");
+        ui.Click("<drawable>  Advanced");
+        ui.Type("Cost / SF", "200");
         ui.Click("(Options)", "Duplicate");
         ui.Click("(Included in FAR");
         Assert.Contains("Residential (copy)", ui.Show());
@@ -156,6 +158,10 @@ public class PanelTests
         Assert.DoesNotContain("Flats", ui.Show());
         ui.Click("Summary");
         Assert.Contains("Assign program types to see metrics", ui.Show());
+        ui.Click("Program Types");
+        ui.Click("Assign Program");
+        Assign(ui, "Residential", 6); // the copy keeps the cost per SF
+        Assert.Contains("6,000,000", ui.Show());
     }
 
     [Fact]

@@ -182,7 +182,9 @@ namespace Elreto.UI
                             HotelSFPerRoom = definition.Metrics.HotelSFPerRoom,
                             HotelSFPerStall = definition.Metrics.HotelSFPerStall,
                             ParkingEfficiency = definition.Metrics.ParkingEfficiency,
-                            ParkingSFPerStall = definition.Metrics.ParkingSFPerStall
+                            ParkingSFPerStall = definition.Metrics.ParkingSFPerStall,
+                            CostPerSF = definition.Metrics.CostPerSF,
+                            NSFPercent = definition.Metrics.NSFPercent
                         },
                         CustomMetrics = definition.CustomMetrics?.Select(cm => new CustomMetric
                         {

@@ -338,7 +338,7 @@ namespace Elreto.UI
             {
                 Application.Instance.Invoke(() =>
                 {
-                    _summaryView.RefreshSiteMetrics(sites);
+                    _summaryView.RefreshSiteMetrics(sites.Where(s => !s.IsDeleted).ToList());
                 });
             };
 
@@ -752,6 +752,7 @@ namespace Elreto.UI
             {
                 _summaryView.Refresh(designOption);
                 _siteDataView.SetDesignOption(designOption);
+                _summaryView.RefreshSiteMetrics(designOption.Sites);
             });
         }
 
@@ -824,15 +825,17 @@ namespace Elreto.UI
                 DefinitionId = p.Definition?.Id ?? Guid.Empty
             }).ToList() ?? new List<ProgramAssignmentDto>();
 
-            // Serialize active option definitions
-            var activeDefs = _activeOptionIndex >= 0 && _optionDefinitions.Count > 0
-                ? (_optionDefinitions.FirstOrDefault() ?? defs)
+            // Serialize the base option's definitions. While an option is shown the view holds that
+            // option's copies, so the base's are taken from its layers, where its assignments find
+            // them again on restore.
+            var baseDefs = _activeOptionIndex >= 0 && _optionDefinitions.Count > 0
+                ? design?.Programs.Select(p => p.Definition).Where(d => d != null).Distinct().ToList() ?? defs
                 : defs;
 
             var saveData = new ElretoSaveData
             {
                 DesignOptionName = _currentLayerName ?? design?.Name ?? string.Empty,
-                ProgramDefinitions = activeDefs.Select(ElretoSerializer.MapDefinitionPublic).ToList(),
+                ProgramDefinitions = baseDefs.Select(ElretoSerializer.MapDefinitionPublic).ToList(),
                 Sites = sites.Select(ElretoSerializer.MapSitePublic).ToList(),
                 ProgramAssignments = assignments,
                 ActiveOptionIndex = _activeOptionIndex,
@@ -1088,6 +1091,7 @@ namespace Elreto.UI
                 _programTypesView.RestoreDefinitions(newDefinitions);
                 _summaryView.Refresh(newOption);
                 _siteDataView.SetDesignOption(newOption);
+                _summaryView.RefreshSiteMetrics(newOption.Sites);
                 _programTypesView.SetDesignOption(newOption);
             });
         }
@@ -1120,6 +1124,7 @@ namespace Elreto.UI
                 _programTypesView.RestoreDefinitions(incomingDefinitions);
                 _summaryView.Refresh(incoming);
                 _siteDataView.SetDesignOption(incoming);
+                _summaryView.RefreshSiteMetrics(incoming.Sites);
                 _programTypesView.SetDesignOption(incoming);
             });
         }
@@ -1145,6 +1150,7 @@ namespace Elreto.UI
                         ReapplyMetrics(_baseDesignOption);
                         _summaryView.Refresh(_baseDesignOption);
                         _siteDataView.SetDesignOption(_baseDesignOption);
+                        _summaryView.RefreshSiteMetrics(_baseDesignOption.Sites);
                         _programTypesView.SetDesignOption(_baseDesignOption);
                     }
                 });

@@ -177,9 +177,9 @@ public class SiteDataView : Panel
 
         if (_currentDesignOption != null)
         {
-            // The design option's site list is replaced by the full _sites list, and masses are
+            // The design option's site list is replaced by the sites not deleted, and masses are
             // reassigned so the new boundary can claim them.
-            _currentDesignOption.Sites = _sites.Select(s => s.site).ToList();
+            _currentDesignOption.Sites = _sites.Where(s => !s.site.IsDeleted).Select(s => s.site).ToList();
             ElretoEngine.AssignMassesToSites(_currentDesignOption);
             // The option is set again after AssignMassesToSites, so the new site points at the
             // current option whatever the engine did.
@@ -275,7 +275,7 @@ public class SiteDataView : Panel
 
         if (_currentDesignOption != null)
         {
-            _currentDesignOption.Sites = _sites.Select(s => s.site).ToList();
+            _currentDesignOption.Sites = _sites.Where(s => !s.site.IsDeleted).Select(s => s.site).ToList();
             ElretoEngine.AssignMassesToSites(_currentDesignOption);
         }
 
@@ -437,7 +437,7 @@ public class SiteDataView : Panel
 
             if (_currentDesignOption != null)
             {
-                _currentDesignOption.Sites = _sites.Select(s => s.site).ToList();
+                _currentDesignOption.Sites = _sites.Where(s => !s.site.IsDeleted).Select(s => s.site).ToList();
                 ElretoEngine.AssignMassesToSites(_currentDesignOption);
 
                 // Every remaining site is repointed at the current option after masses are
@@ -808,8 +808,8 @@ public class SiteDataView : Panel
             }
 
             // This runs even when no document is open, so the new option always receives the
-            // current site list and mass assignment.
-            designOption.Sites = _sites.Select(s => s.site).ToList();
+            // current sites, less the deleted ones, and mass assignment.
+            designOption.Sites = _sites.Where(s => !s.site.IsDeleted).Select(s => s.site).ToList();
             ElretoEngine.AssignMassesToSites(designOption);
             Application.Instance.Invoke(() => RebuildCards());
         }
