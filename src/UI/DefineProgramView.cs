@@ -332,7 +332,7 @@ namespace Elreto.UI
                 var gfx = pe.Graphics;
                 float cx = 8f, cy = pe.ClipRectangle.Height / 2f;
                 float s2 = 4f;
-                var path = new GraphicsPath();
+                using var path = new GraphicsPath();
                 if (isExpanded)
                 {
                     path.MoveTo(cx - s2, cy + s2 * 0.6f);
@@ -345,7 +345,8 @@ namespace Elreto.UI
                     path.LineTo(cx, cy + s2 * 0.6f);
                     path.LineTo(cx + s2, cy - s2 * 0.6f);
                 }
-                gfx.DrawPath(new Pen(UIColors.EmptyStateText, 1.5f), path);
+                using var pen = new Pen(UIColors.EmptyStateText, 1.5f);
+                gfx.DrawPath(pen, path);
             };
 
             var chevronRow = new StackLayout
@@ -417,7 +418,7 @@ namespace Elreto.UI
             card.Paint += (s, pe) =>
             {
                 var gfx = pe.Graphics;
-                var rect = new Eto.Drawing.RectangleF(0, 0, pe.ClipRectangle.Width, pe.ClipRectangle.Height);
+                var rect = new Eto.Drawing.RectangleF(0, 0, card.Width, card.Height);
                 gfx.FillPath(UIColors.CardBackground, GraphicsPath.GetRoundRect(rect, 6f));
             };
 

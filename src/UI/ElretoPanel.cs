@@ -323,8 +323,9 @@ namespace Elreto.UI
             _refreshTimer = new System.Timers.Timer(250);
             _refreshTimer.AutoReset = false;
             // System.Timers.Timer raises Elapsed on a thread-pool thread. For that reason,
-            // OnRefreshTimerElapsed hands UI updates to Application.Instance.Invoke.
-            _refreshTimer.Elapsed += OnRefreshTimerElapsed;
+            // OnRefreshTimerElapsed runs through Application.Instance.Invoke, on the UI thread that
+            // also changes the option lists.
+            _refreshTimer.Elapsed += (s, e) => Application.Instance.Invoke(() => OnRefreshTimerElapsed(s, e));
 
             // Wire SummaryView — updates base design option only
             _summaryView.DesignOptionChanged += (designOption) =>

@@ -218,8 +218,8 @@ public class ProgramTypesView : Panel
             var rect = new RectangleF(
                 0f,
                 0f,
-                e.ClipRectangle.Width,
-                e.ClipRectangle.Height);
+                card.Width,
+                card.Height);
             // isAssigned is captured by the closure and updated by the dropdown handler, so
             // repainting reflects the latest choice.
             var backgroundColor = isAssigned

@@ -162,11 +162,13 @@ public class SiteDataView : Panel
             return;
         }
 
-        // The default name uses the count before adding, so the first site is "Site 1". Deleted
-        // sites still count toward this number.
+        // The default name counts on from the sites there are, deleted ones included, past any
+        // number a site already uses, so the first site is "Site 1" and no name is given twice.
+        int number = _sites.Count + 1;
+        while (_sites.Any(s => s.site.Name == $"Site {number}")) number++;
         var site = new SiteData
         {
-            Name = $"Site {_sites.Count + 1}",
+            Name = $"Site {number}",
             SiteArea = area,
             ParcelCurve = parcelCurve,
             DesignOption = _currentDesignOption,
@@ -529,7 +531,7 @@ public class SiteDataView : Panel
             // The chevron is centred at x = 8 with a half-width of 4. Expanded draws an upward
             // caret and collapsed draws a downward one.
             float cx = 8, cy = pe.ClipRectangle.Height / 2f, sz = 4f;
-            var path = new GraphicsPath();
+            using var path = new GraphicsPath();
             if (isExpanded)
             {
                 path.MoveTo(cx - sz, cy + sz * 0.6f);
@@ -542,7 +544,8 @@ public class SiteDataView : Panel
                 path.LineTo(cx, cy + sz * 0.6f);
                 path.LineTo(cx + sz, cy - sz * 0.6f);
             }
-            pe.Graphics.DrawPath(new Pen(UIColors.EmptyStateText, 1.5f), path);
+            using var pen = new Pen(UIColors.EmptyStateText, 1.5f);
+            pe.Graphics.DrawPath(pen, path);
         };
 
         var breakdownLayout = new StackLayout
@@ -603,7 +606,7 @@ public class SiteDataView : Panel
 
         card.Paint += (s, pe) =>
         {
-            var rect = new RectangleF(0, 0, pe.ClipRectangle.Width, pe.ClipRectangle.Height);
+            var rect = new RectangleF(0, 0, card.Width, card.Height);
             pe.Graphics.FillPath(UIColors.CardBackground, GraphicsPath.GetRoundRect(rect, 6));
         };
 
