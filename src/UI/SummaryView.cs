@@ -520,9 +520,8 @@ namespace Elreto.UI
 
             card.Paint += (s, pe) =>
             {
-                var bgColor = BackgroundColor;
                 var rect = new RectangleF(1, 1, pe.ClipRectangle.Width - 2, pe.ClipRectangle.Height - 2);
-                pe.Graphics.FillPath(bgColor, Eto.Drawing.GraphicsPath.GetRoundRect(rect, 6));
+                pe.Graphics.FillPath(BackgroundColor, Eto.Drawing.GraphicsPath.GetRoundRect(rect, 6));
                 pe.Graphics.DrawPath(UIColors.Border, Eto.Drawing.GraphicsPath.GetRoundRect(rect, 6));
             };
 
@@ -637,7 +636,7 @@ namespace Elreto.UI
                     };
                 }
 
-                var(acCount, needsCount, parking) = ElretoEngine.CalculateOutputs(filteredProgram);
+                var (units, rooms, parking) = ElretoEngine.CalculateOutputs(filteredProgram);
 
                 // Parking programs add to stalls provided. Every other program adds its figure to
                 // stalls required.
@@ -649,8 +648,8 @@ namespace Elreto.UI
                 var rowValues = new List<string>();
                 switch (program.Type)
                 {
-                    case ProgramType.Residential: rowValues.Add($"Units - {acCount:N0}"); break;
-                    case ProgramType.Hotel: rowValues.Add($"Rooms - {needsCount:N0}"); break;
+                    case ProgramType.Residential: rowValues.Add($"Units - {units:N0}"); break;
+                    case ProgramType.Hotel: rowValues.Add($"Rooms - {rooms:N0}"); break;
                 }
 
                 if (program.Definition?.CustomMetrics != null)
@@ -863,9 +862,8 @@ namespace Elreto.UI
 
             card.Paint += (s, pe) =>
             {
-                var bgColor = BackgroundColor;
                 var rect = new RectangleF(1, 1, pe.ClipRectangle.Width - 2, pe.ClipRectangle.Height - 2);
-                pe.Graphics.FillPath(bgColor, Eto.Drawing.GraphicsPath.GetRoundRect(rect, 6));
+                pe.Graphics.FillPath(BackgroundColor, Eto.Drawing.GraphicsPath.GetRoundRect(rect, 6));
                 pe.Graphics.DrawPath(UIColors.Border, Eto.Drawing.GraphicsPath.GetRoundRect(rect, 6));
             };
 
