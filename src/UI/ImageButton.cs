@@ -26,10 +26,6 @@ public class ImageButton : CustomButton
         }
     }
 
-    public ImageButton()
-    {
-    }
-
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
@@ -88,8 +84,8 @@ public class ImageButton : CustomButton
         // The image is scaled to fit 1 pixel inside each edge, then centred; a 20x20 button with a
         // 16x16 image draws it at (1, 1) sized 18x18 if FitTo scales up.
         var imageSize = image.Size.FitTo(Size - 2);
-        var point = (Size.Width - imageSize.Width) / 2;
-        var point2 = (Size.Height - imageSize.Height) / 2;
-        pe.Graphics.DrawImage(image, point, point2, imageSize.Width, imageSize.Height);
+        var x = (Size.Width - imageSize.Width) / 2;
+        var y = (Size.Height - imageSize.Height) / 2;
+        pe.Graphics.DrawImage(image, x, y, imageSize.Width, imageSize.Height);
     }
 }
