@@ -331,19 +331,19 @@ namespace Elreto.UI
             {
                 var gfx = pe.Graphics;
                 float cx = 8f, cy = pe.ClipRectangle.Height / 2f;
-                float s2 = 4f;
+                float sz = 4f;
                 using var path = new GraphicsPath();
                 if (isExpanded)
                 {
-                    path.MoveTo(cx - s2, cy + s2 * 0.6f);
-                    path.LineTo(cx, cy - s2 * 0.6f);
-                    path.LineTo(cx + s2, cy + s2 * 0.6f);
+                    path.MoveTo(cx - sz, cy + sz * 0.6f);
+                    path.LineTo(cx, cy - sz * 0.6f);
+                    path.LineTo(cx + sz, cy + sz * 0.6f);
                 }
                 else
                 {
-                    path.MoveTo(cx - s2, cy - s2 * 0.6f);
-                    path.LineTo(cx, cy + s2 * 0.6f);
-                    path.LineTo(cx + s2, cy - s2 * 0.6f);
+                    path.MoveTo(cx - sz, cy - sz * 0.6f);
+                    path.LineTo(cx, cy + sz * 0.6f);
+                    path.LineTo(cx + sz, cy - sz * 0.6f);
                 }
                 using var pen = new Pen(UIColors.EmptyStateText, 1.5f);
                 gfx.DrawPath(pen, path);

@@ -288,14 +288,14 @@ public class SiteDataView : Panel
 
     public void RemoveSiteIfDeleted(Guid deletedObjectId)
     {
-        var idx = _sites.FirstOrDefault(s => s.id == deletedObjectId);
+        var entry = _sites.FirstOrDefault(s => s.id == deletedObjectId);
         // FirstOrDefault on a tuple list returns (Guid.Empty, null) when nothing matches, so both
         // parts are checked before the entry is treated as found.
-        if (idx.id == default && idx.site == null) return;
+        if (entry.id == default && entry.site == null) return;
 
         // The site is only flagged, not removed, so it keeps its place in _sites and can be shown
         // again if the object comes back.
-        idx.site.IsDeleted = true;
+        entry.site.IsDeleted = true;
 
         if (_currentDesignOption != null)
         {
@@ -505,7 +505,7 @@ public class SiteDataView : Panel
                 // FAR here counts only masses in the selection filter. For example, 21,780 SF of
                 // selected floor plate on a 43,560 SF site gives 0.50. A zero site area yields 0
                 // rather than a division by zero.
-                far = site.SiteArea > 0 ? (double)selectedFloorPlate / site.SiteArea : 0;
+                far = site.SiteArea > 0 ? selectedFloorPlate / site.SiteArea : 0;
             }
         }
 
