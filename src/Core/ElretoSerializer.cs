@@ -19,8 +19,8 @@ namespace Elreto.Core
             var data = new ElretoSaveData
             {
                 DesignOptionName = designOption?.Name ?? string.Empty,
-                ProgramDefinitions = definitions.Select(MapDefinitionPublic).ToList(),
-                Sites = sites.Select(MapSitePublic).ToList()
+                ProgramDefinitions = definitions.Select(MapDefinition).ToList(),
+                Sites = sites.Select(MapSite).ToList()
             };
             // Overwrites any earlier save under the same key, so each save replaces the whole
             // stored state.
@@ -40,7 +40,7 @@ namespace Elreto.Core
         /// <summary>
         /// Missing metrics are written as zeros.
         /// </summary>
-        public static ProgramDefinitionDto MapDefinitionPublic(ProgramDefinition d)
+        public static ProgramDefinitionDto MapDefinition(ProgramDefinition d)
         {
             return new ProgramDefinitionDto
             {
@@ -66,7 +66,7 @@ namespace Elreto.Core
         /// <summary>
         /// Only the parcel curve's object id is stored, not the curve geometry itself.
         /// </summary>
-        public static SiteDataDto MapSitePublic(SiteData s)
+        public static SiteDataDto MapSite(SiteData s)
         {
             return new SiteDataDto
             {

@@ -150,7 +150,7 @@ namespace Elreto.UI
             // Actions contextual menu button
             var actionsBtn = new ImageButton
             {
-                Image = ElretoIcons.ContextualMenu,
+                Image = ElretoIcons.IconContextualMenu,
                 Size = new Eto.Drawing.Size(22, 22),
                 ToolTip = "Options"
             };

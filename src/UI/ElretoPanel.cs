@@ -93,7 +93,7 @@ namespace Elreto.UI
                 TextColor = Eto.Drawing.Colors.Black
             };
 
-            _contextualMenuBtn = new ImageButton { Image = ElretoIcons.ContextualMenu, Size = new Eto.Drawing.Size(22, 22), ToolTip = "Menu" };
+            _contextualMenuBtn = new ImageButton { Image = ElretoIcons.IconContextualMenu, Size = new Eto.Drawing.Size(22, 22), ToolTip = "Menu" };
             _contextualMenuBtn.Click += (s, e) =>
             {
                 if (CurrentOption == null)
@@ -836,8 +836,8 @@ namespace Elreto.UI
             var saveData = new ElretoSaveData
             {
                 DesignOptionName = _currentLayerName ?? design?.Name ?? string.Empty,
-                ProgramDefinitions = baseDefs.Select(ElretoSerializer.MapDefinitionPublic).ToList(),
-                Sites = sites.Select(ElretoSerializer.MapSitePublic).ToList(),
+                ProgramDefinitions = baseDefs.Select(ElretoSerializer.MapDefinition).ToList(),
+                Sites = sites.Select(ElretoSerializer.MapSite).ToList(),
                 ProgramAssignments = assignments,
                 ActiveOptionIndex = _activeOptionIndex,
                 Options = new List<OptionSaveData>()
@@ -861,7 +861,7 @@ namespace Elreto.UI
                 {
                     Name = i < _optionNames.Count ? _optionNames[i] : $"Option {i + 1}",
                     OptionName = i < _optionNames.Count ? _optionNames[i] : $"Option {i + 1}",
-                    ProgramDefinitions = optionDefs.Select(ElretoSerializer.MapDefinitionPublic).ToList(),
+                    ProgramDefinitions = optionDefs.Select(ElretoSerializer.MapDefinition).ToList(),
                     ProgramAssignments = option.Programs.Select(p => new ProgramAssignmentDto
                     {
                         LayerName = p.Name,
@@ -1049,14 +1049,14 @@ namespace Elreto.UI
 
         private void CreateNewOption()
         {
-            // Save current options list first
-            var currentOptions = _programTypesView.GetProgramDefinitions();
+            // Take the view's current definitions first
+            var currentDefinitions = _programTypesView.GetProgramDefinitions();
 
             // Deep copy programs and definitions
-            var newDefinitions = DeepCopyDefinitions(currentOptions);
+            var newDefinitions = DeepCopyDefinitions(currentDefinitions);
             // Definitions are matched by position, so newDefinitions must be built from
-            // currentOptions in the same order.
-            var newPrograms = DeepCopyPrograms(CurrentOption.Programs, newDefinitions, currentOptions);
+            // currentDefinitions in the same order.
+            var newPrograms = DeepCopyPrograms(CurrentOption.Programs, newDefinitions, currentDefinitions);
 
             var optionName = $"Option {_options.Count + 1}";
 
@@ -1076,7 +1076,7 @@ namespace Elreto.UI
             {
                 // The outgoing option's edited definitions are saved before the index moves to the
                 // new option.
-                _optionDefinitions[_activeOptionIndex] = currentOptions;
+                _optionDefinitions[_activeOptionIndex] = currentDefinitions;
             }
 
             _options.Add(newOption);
@@ -1108,8 +1108,7 @@ namespace Elreto.UI
             {
                 // Edits made in the Program Types view are stored into the outgoing option before
                 // its slot is left.
-                var currentOptions = _programTypesView.GetProgramDefinitions();
-                _optionDefinitions[_activeOptionIndex] = currentOptions;
+                _optionDefinitions[_activeOptionIndex] = _programTypesView.GetProgramDefinitions();
             }
 
             _activeOptionIndex = index;

@@ -104,7 +104,7 @@ namespace Elreto.UI
         public static Eto.Drawing.Bitmap IconSelectAll { get; } =
            LoadSvgIcon("Elreto.Button_Icons.Elreto_Icons_Select-All.svg", 96, 96)?.GetFrame(0f, null).Bitmap;
 
-        public static Eto.Drawing.Bitmap ContextualMenu { get; } =
+        public static Eto.Drawing.Bitmap IconContextualMenu { get; } =
            LoadSvgIcon("Elreto.Button_Icons.Elreto_Icons_Contextual_Menu.svg", 192, 192)?.GetFrame(0f, null).Bitmap;
 
 

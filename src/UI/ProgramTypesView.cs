@@ -43,11 +43,11 @@ public class ProgramTypesView : Panel
         };
 
         // Header Row — "Assign Program Types" label
-        var labelCol = new Label { Text = "Assign Program Types", Font = new Font(SystemFont.Bold, 10) };
+        var headerLabel = new Label { Text = "Assign Program Types", Font = new Font(SystemFont.Bold, 10) };
         StackLayout headerLayout = new StackLayout 
         { 
             Padding = new Padding(8, 8, 8, 4),
-            Items = { labelCol }
+            Items = { headerLabel }
         };
 
         // Cards Container
