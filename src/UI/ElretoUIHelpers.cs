@@ -1,22 +1,10 @@
-using System;
-using System.Runtime.CompilerServices;
 using System.IO;
+using System.Reflection;
 
 using Eto.Drawing;
 using Eto.Forms;
 
-using Rhino;
-using Rhino.Geometry;
-using Rhino.Collections;
-using Rhino.Commands;
 using Rhino.UI;
-using Rhino.DocObjects;
-
-using Newtonsoft.Json;
-
-using ClosedXML.Excel;
-
-using System.Reflection;
 
 namespace Elreto.UI
 {
